@@ -21,7 +21,7 @@ public sealed record CreateZkDiskRequest(
     string KdfSalt,
     KdfParamsDto KdfParams,
     string RecoveryEncryptedDek,
-    string OrgRecoveryEncryptedDek,
+    string? OrgRecoveryEncryptedDek,
     string DeviceId);
 
 /// <summary>
@@ -50,4 +50,4 @@ public sealed record RecoverZkDiskRequest(
     string NewKdfSalt,
     KdfParamsDto NewKdfParams,
     string NewRecoveryEncryptedDek,
-    string OrgRecoveryEncryptedDek);
+    string? OrgRecoveryEncryptedDek);

@@ -81,7 +81,7 @@ public sealed class DeviceFlowScreen
         var pollInterval = interval;
 
         return await AnsiConsole.Status()
-            .StartAsync("Waiting for authorization...", async ctx =>
+            .StartAsync<PollResult>("Waiting for authorization...", async ctx =>
             {
                 while (!ct.IsCancellationRequested)
                 {

@@ -112,7 +112,7 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
         // Only the transition away from Unlocked when the last mount goes. Other mounts keep the
         // state unchanged.
         if (_session.MountCount == 0)
-            _session.TransitionTo(AppState.LoggedIn);
+            _session.TransitionTo(AppState.DeviceRegistered);
         await SyncMountStateAsync(ct).ConfigureAwait(false);
         return new DiskOperationResult(true);
     }
@@ -142,8 +142,8 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
         // Clears every entry, including disks whose lock failed above, and deletes the store. A
         // failed disk may therefore stay attached but no longer tracked.
         _session.ClearAllMounts();
-        if (_session.State == AppState.Unlocked)
-            _session.TransitionTo(AppState.LoggedIn);
+        if (_session.State == AppState.DiskMounted)
+            _session.TransitionTo(AppState.DeviceRegistered);
 
         await _activeMountsStore.DeleteAsync(ct).ConfigureAwait(false);
     }
@@ -164,7 +164,7 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
         }
 
         if (_session.MountCount == 0)
-            _session.TransitionTo(AppState.LoggedIn);
+            _session.TransitionTo(AppState.DeviceRegistered);
 
         await SyncMountStateAsync(ct).ConfigureAwait(false);
         return true;
@@ -196,7 +196,7 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
         await RegisterMountAsync(diskId, vhdPath, volumeLetter, name, ct).ConfigureAwait(false);
 
         _logger.LogInformation("Disk '{Name}' created and mounted: {DiskId} -> {Volume}", name, diskId, volumeLetter);
-        return new DiskOperationResult(true, diskId, null, volumeLetter);
+        return new DiskOperationResult(true, diskId, Value: volumeLetter);
     }
 
     public async Task<ZkDiskCreationResult> CreateZkDiskAsync(string name, string masterPassword, CancellationToken ct = default)
@@ -250,12 +250,12 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
                 var req = new CreateZkDiskRequest(
                     Name: name,
                     AuthKeyHash: authKeyHash,
-                    EncryptedEncryptionKey: ByteEncoding.ToBase64(encryptedDek),
+                    EncryptedDek: ByteEncoding.ToBase64(encryptedDek),
                     EncryptedDiskKey: ByteEncoding.ToBase64(encryptedDiskKey),
                     KdfSalt: ByteEncoding.ToBase64(kdfSalt),
                     KdfParams: kdfParamsDto,
                     RecoveryEncryptedDek: ByteEncoding.ToBase64(recoveryEncryptedDek),
-                    DekRecoveryOrg: dekRecoveryOrg,
+                    OrgRecoveryEncryptedDek: dekRecoveryOrg,
                     DeviceId: deviceId);
 
                 var resp = await _api.CreateZkDiskAsync(req, ct).ConfigureAwait(false);
@@ -275,7 +275,7 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
                 await RegisterMountAsync(diskId, vhdPath, volumeLetter, name, ct).ConfigureAwait(false);
 
                 _logger.LogInformation("ZK disk '{Name}' created and mounted: {DiskId} -> {Volume}", name, diskId, volumeLetter);
-                return new ZkDiskCreationResult(true, Id: diskId, Volume: volumeLetter, RecoveryKey: recoveryKey);
+                return new ZkDiskCreationResult(true, DiskId: diskId, VolumeLetter: volumeLetter, RecoveryKey: recoveryKey);
             }
             finally { Core.Security.SecureMemory.Zero(recoveryEncKey); }
         }
@@ -382,8 +382,8 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
                 CurrentAuthKeyHash: oldAuthKeyHash,
                 NewAuthKeyHash: newAuthKeyHash,
                 NewEncryptedDek: ByteEncoding.ToBase64(newEncryptedDek),
-                KdfSalt: kdfSalt,
-                KdfParams: kdfParams);
+                NewKdfSalt: kdfSalt,
+                NewKdfParams: kdfParams);
 
             // The DEK is zeroed by the finally whether or not this request succeeds.
             await _api.ChangeZkPasswordAsync(diskId, changeReq, ct).ConfigureAwait(false);
@@ -435,10 +435,10 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
                     var req = new RecoverZkDiskRequest(
                         NewAuthKeyHash: newAuthKeyHash,
                         NewEncryptedDek: ByteEncoding.ToBase64(newEncryptedDek),
-                        KdfSalt: kdfSalt,
-                        KdfParams: kdfParams,
-                        RecoveryEncryptedDek: ByteEncoding.ToBase64(newRecoveryEncryptedDek),
-                        DekRecoveryOrg: dekRecoveryOrg);
+                        NewKdfSalt: kdfSalt,
+                        NewKdfParams: kdfParams,
+                        NewRecoveryEncryptedDek: ByteEncoding.ToBase64(newRecoveryEncryptedDek),
+                        OrgRecoveryEncryptedDek: dekRecoveryOrg);
 
                     await _api.RecoverZkDiskAsync(diskId, req, ct).ConfigureAwait(false);
 
@@ -593,15 +593,15 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
                     var dekRecoveryOrg = await TrySealDekForOrgAsync(dek, ct).ConfigureAwait(false);
 
                     var migrateReq = new MigrateToZkRequest(
-                        MasterPassword: masterPassword,
-                        ShadowPassword: shadowPassword,
-                        NewAuthKeyHash: authKeyHash,
-                        NewEncryptedDek: ByteEncoding.ToBase64(encryptedDek),
-                        NewEncryptedDiskKey: ByteEncoding.ToBase64(encryptedDiskKey),
+                        CurrentMasterPassword: masterPassword,
+                        CurrentShadowPassword: shadowPassword,
+                        AuthKeyHash: authKeyHash,
+                        EncryptedDek: ByteEncoding.ToBase64(encryptedDek),
+                        EncryptedDiskKey: ByteEncoding.ToBase64(encryptedDiskKey),
                         KdfSalt: ByteEncoding.ToBase64(kdfSalt),
                         KdfParams: kdfParamsDto,
                         RecoveryEncryptedDek: ByteEncoding.ToBase64(recoveryEncryptedDek),
-                        DekRecoveryOrg: dekRecoveryOrg,
+                        OrgRecoveryEncryptedDek: dekRecoveryOrg,
                         ShadowAuthKeyHash: shadowAuthKeyHash,
                         ShadowEncryptedDek: shadowEncryptedDekBytes != null ? ByteEncoding.ToBase64(shadowEncryptedDekBytes) : null,
                         ShadowEncryptedDiskKey: shadowEncryptedDiskKeyBytes != null ? ByteEncoding.ToBase64(shadowEncryptedDiskKeyBytes) : null);
@@ -903,7 +903,7 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
         // Session state is changed before persisting. If SaveAsync throws, the in-memory mount
         // still stands.
         _session.AddMount(diskId, vhdPath, volume, diskName);
-        _session.TransitionTo(AppState.Unlocked);
+        _session.TransitionTo(AppState.DiskMounted);
         await SyncMountStateAsync(ct).ConfigureAwait(false);
     }
 

@@ -68,7 +68,7 @@ public sealed class SessionService : ISessionService
         if (deviceData is not null)
         {
             _session.DeviceId = Encoding.UTF8.GetString(deviceData);
-            _session.TransitionTo(AppState.Ready);
+            _session.TransitionTo(AppState.DeviceRegistered);
             _logger.LogInformation("Session restored: device {DeviceId}", _session.DeviceId);
             return true;
         }
@@ -91,7 +91,7 @@ public sealed class SessionService : ISessionService
     {
         _session.DeviceId = deviceId;
         await _storage.WriteAsync(DeviceIdFile, Encoding.UTF8.GetBytes(deviceId), ct).ConfigureAwait(false);
-        _session.TransitionTo(AppState.Ready);
+        _session.TransitionTo(AppState.DeviceRegistered);
     }
 
     public async Task<bool> RegisterDeviceAsync(CancellationToken ct = default)
@@ -110,7 +110,7 @@ public sealed class SessionService : ISessionService
             // The device id is persisted before the Ready transition, matching the order used by
             // SaveDeviceIdAsync.
             await _storage.WriteAsync(DeviceIdFile, Encoding.UTF8.GetBytes(response.Device.Id), ct).ConfigureAwait(false);
-            _session.TransitionTo(AppState.Ready);
+            _session.TransitionTo(AppState.DeviceRegistered);
 
             _logger.LogInformation("Device registered: {DeviceName}", response.Device.DeviceName);
             return true;

@@ -55,7 +55,7 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
         if (exit != 0)
         {
             _logger.LogError("hdiutil create failed: {Output}", output);
-            return new VhdResult(Success: false, VolumeLetter: null, Output: output);
+            return new VhdResult(Success: false, VolumeLetter: null, ErrorMessage: output);
         }
 
         // hdiutil create -size auto-mounts the new sparsebundle.
@@ -90,7 +90,7 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
         }
 
         _logger.LogInformation("Sparsebundle created and mounted: {Path} -> {Volume}", finalPath, attachResult.VolumeLetter);
-        return new VhdResult(Success: true, VolumeLetter: attachResult.VolumeLetter, Output: null);
+        return new VhdResult(Success: true, VolumeLetter: attachResult.VolumeLetter, ErrorMessage: null);
     }
 
     public async Task<VhdResult> AttachAsync(string vhdPath, SensitiveString? password = null, CancellationToken ct = default)
@@ -98,7 +98,7 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
         var bundlePath = ResolveBundlePath(vhdPath);
         if (bundlePath is null)
         {
-            return new VhdResult(Success: false, VolumeLetter: null, Output: $"Sparsebundle not found: {vhdPath}");
+            return new VhdResult(Success: false, VolumeLetter: null, ErrorMessage: $"Sparsebundle not found: {vhdPath}");
         }
 
         var args = password is not null
@@ -110,7 +110,7 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
         if (exit != 0)
         {
             _logger.LogError("hdiutil attach failed: {Output}", output);
-            return new VhdResult(Success: false, VolumeLetter: null, Output: output);
+            return new VhdResult(Success: false, VolumeLetter: null, ErrorMessage: output);
         }
 
         var mountPoint = ParseMountPoint(output);
@@ -119,11 +119,11 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
             _logger.LogWarning("Could not parse mount point from hdiutil output");
             // This still counts as success with a null VolumeLetter. Callers must handle a mounted
             // image whose location is unknown.
-            return new VhdResult(Success: true, VolumeLetter: null, Output: "Attached but could not determine mount point");
+            return new VhdResult(Success: true, VolumeLetter: null, ErrorMessage: "Attached but could not determine mount point");
         }
 
         _logger.LogInformation("Sparsebundle attached: {Path} -> {Mount}", bundlePath, mountPoint);
-        return new VhdResult(Success: true, VolumeLetter: mountPoint, Output: null);
+        return new VhdResult(Success: true, VolumeLetter: mountPoint, ErrorMessage: null);
     }
 
     public async Task<VhdResult> DetachAsync(string vhdPath, CancellationToken ct = default)
@@ -150,7 +150,7 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
             if (detachTarget is null)
             {
                 _logger.LogWarning("Could not find mount point for {Path} — skipping detach", vhdPath);
-                return new VhdResult(Success: false, VolumeLetter: null, Output: $"No mount point found for: {vhdPath}");
+                return new VhdResult(Success: false, VolumeLetter: null, ErrorMessage: $"No mount point found for: {vhdPath}");
             }
         }
 
@@ -159,11 +159,11 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
         if (exit != 0)
         {
             _logger.LogError("hdiutil detach failed for {Target}: {Output}", detachTarget, output);
-            return new VhdResult(Success: false, VolumeLetter: null, Output: output);
+            return new VhdResult(Success: false, VolumeLetter: null, ErrorMessage: output);
         }
 
         _logger.LogInformation("Sparsebundle detached: {Target}", detachTarget);
-        return new VhdResult(Success: true, VolumeLetter: null, Output: null);
+        return new VhdResult(Success: true, VolumeLetter: null, ErrorMessage: null);
     }
 
     public async Task RenameVolumeAsync(

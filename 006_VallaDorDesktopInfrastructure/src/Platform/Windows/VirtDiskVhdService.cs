@@ -367,7 +367,7 @@ public sealed class VirtDiskVhdService : IVhdService, IDisposable
         }
 
         _logger.LogInformation("VHD reused: {Path} -> {Letter}:", vhdPath, letter);
-        return new VhdResult(Success: true, DriveLetter: letter);
+        return new VhdResult(Success: true, VolumeLetter: letter);
     }
 
     private async Task<VhdResult> AssignLetterAfterAttach(SafeFileHandle handle, string vhdPath, bool detachOnFailure, CancellationToken ct)
@@ -391,7 +391,7 @@ public sealed class VirtDiskVhdService : IVhdService, IDisposable
         }
 
         _logger.LogInformation("VHD attached: {Path} -> {Letter}:", vhdPath, letter);
-        return new VhdResult(Success: true, DriveLetter: letter);
+        return new VhdResult(Success: true, VolumeLetter: letter);
     }
 
     // ── Internal: detach ──────────────────────────────────────────────────────
