@@ -119,7 +119,7 @@ public class App : Application
     private async Task InitAndShowAsync(IClassicDesktopStyleApplicationLifetime desktop)
     {
         await _services.Identity.InitializeAsync();
-        _services.Session.TransitionTo(AppState.Authenticating);
+        _services.Session.TransitionTo(AppState.SignedOut);
 
         if (!await _services.SessionService.TryRestoreAsync())
         {
@@ -129,7 +129,7 @@ public class App : Application
 
         // A restored session may still need this device registered. If that fails, the session is
         // dropped and the user signs in again.
-        if (_services.Session.State == AppState.Registering)
+        if (_services.Session.State == AppState.Authenticated)
         {
             if (!await _services.SessionService.RegisterDeviceAsync())
             {

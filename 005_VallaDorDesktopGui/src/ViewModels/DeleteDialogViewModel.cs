@@ -178,7 +178,7 @@ public partial class DeleteDialogViewModel : DialogViewModelBase
             }
 
             throw new InvalidOperationException(result.Error ?? "Failed to delete disk.");
-        }, clearOnSuccess: false);
+        }, retryOnDeviceNotFound: false);
     }
 
     private async Task SubmitEmailConfirmationAsync()
@@ -196,7 +196,7 @@ public partial class DeleteDialogViewModel : DialogViewModelBase
             }
 
             throw new InvalidOperationException(result.Error ?? "Failed to delete disk.");
-        }, clearOnSuccess: false);
+        }, retryOnDeviceNotFound: false);
     }
 
     /// <summary>

@@ -5,7 +5,6 @@ using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Markup.Xaml;
 using Avalonia.Media;
-using VallaDor.Desktop.Core.Telemetry;
 
 namespace VallaDor.Desktop.Gui.Views;
 

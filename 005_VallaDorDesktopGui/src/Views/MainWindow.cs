@@ -253,16 +253,13 @@ public partial class MainWindow : Avalonia.Controls.Window
                                                 {
                                                     // The row around this button is shown only while
                                                     // IsEncrypted is false, so Mount and Unmount are
-                                                    // both hidden for an encrypted disk. Within the row,
-                                                    // the command path continues from MountDiskRequested
-                                                    // to Id, while the parameter is still the whole
-                                                    // item.
+                                                    // both hidden for an encrypted disk. The parameter is
+                                                    // the whole item.
                                                     Classes = { "sd-primary" },
                                                     Padding = new Thickness(14, 8, 14, 8),
                                                     FontSize = 12,
                                                     [!Button.CommandProperty] = BindTo(ItemsViewModelPath(
-                                                        Clr("MountDiskRequested", (MainViewModel vm) => vm.MountDiskRequested),
-                                                        Clr("Id", (DiskItemViewModel item) => item.Id))),
+                                                        Clr("MountDiskRequested", (MainViewModel vm) => vm.MountDiskRequested))),
                                                     [!Button.CommandParameterProperty] = CurrentItem(),
                                                     [!Visual.IsVisibleProperty] = StatusLockedBinding(NotContainsConverter.Instance),
                                                     Content = new StackPanel
@@ -393,8 +390,7 @@ public partial class MainWindow : Avalonia.Controls.Window
                                         Padding = new Thickness(10, 4, 10, 4),
                                         FontSize = 11,
                                         [!Button.CommandProperty] = BindTo(ItemsViewModelPath(
-                                            Clr("UpgradeEncryptionRequested", (MainViewModel vm) => vm.UpgradeEncryptionRequested),
-                                            Clr("Id", (DiskItemViewModel item) => item.Id))),
+                                            Clr("UpgradeEncryptionRequested", (MainViewModel vm) => vm.UpgradeEncryptionRequested))),
                                         [!Button.CommandParameterProperty] = CurrentItem(),
                                         Content = "Upgrade"
                                     },
