@@ -92,7 +92,7 @@ public sealed class AppBootstrapper
         ISecureStorage storage;
         if (OperatingSystem.IsWindows())
             storage = new DpapiSecureStorage();
-        else if (OperatingSystem.IsMacOS())
+        else if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
             storage = new KeychainSecureStorage();
         else
             throw new PlatformNotSupportedException("VallaDor.Desktop requires Windows or macOS.");
@@ -108,7 +108,7 @@ public sealed class AppBootstrapper
                 {
                     try
                     {
-                        if (OperatingSystem.IsMacOS())
+                        if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
                             ProcessRunner.RunSync("hdiutil", ["detach", mount, "-force"], 5000);
                         else if (OperatingSystem.IsWindows())
                         {
@@ -222,38 +222,7 @@ public sealed class AppBootstrapper
             throw new InvalidOperationException("WebSocket URL must use WSS: " + opts.WsBaseUrl);
 
         // Build DI container
-        var services = new ServiceCollection();
-        services.AddLogging(b => b.AddSerilog());
-
-        services.AddVallaDorCore(opts)
-            .AddVallaDorApi(opts, configuration)
-            .AddVallaDorWebSocket(opts.WsBaseUrl, opts.HeartbeatIntervalSeconds)
-            .AddVallaDorPlatform()
-            .AddVallaDorOperations();
-
-        services.AddVallaDorGui(opts.UpdateBaseUrl);
-
-        // WebSocketHandler is not naturally auto-wirable — needs cross-service wiring
-        services.AddSingleton(sp =>
-            new WebSocketHandler(
-                sp.GetRequiredService<IConnectionManager>(),
-                sp.GetRequiredService<Core.Extensions.VolumeContext>(),
-                sp.GetRequiredService<AppSession>(),
-                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<WebSocketHandler>>(),
-                opts.WsReconnectMaxSeconds));
-        services.AddTransient(sp =>
-            new App(
-                sp.GetRequiredService<AppSession>(),
-                sp.GetRequiredService<IApiClient>(),
-                sp.GetRequiredService<WebSocketHandler>(),
-                sp.GetRequiredService<IDiskOperationService>(),
-                sp.GetRequiredService<IIdentityService>(),
-                sp.GetRequiredService<ISessionService>(),
-                sp.GetRequiredService<IBrowserLauncher>(),
-                sp.GetRequiredService<IFileManagerService>(),
-                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<App>>()));
-
-        await using var provider = services.BuildServiceProvider();
+        await using var provider = CreateServices(opts, configuration).BuildServiceProvider();
 
         // These are captured for EmergencyUnmount. They refer to services from a provider that is
         // disposed when this method returns, which is before the finally block in RunAsync calls
@@ -294,5 +263,44 @@ public sealed class AppBootstrapper
             // provider.
             GuiApp.Run(provider);
         }
+    }
+
+    /// <summary>
+    /// The program's services: the libraries' registrations plus the CLI's WebSocketHandler and App.
+    /// </summary>
+    internal static ServiceCollection CreateServices(VallaDorOptions opts, IConfiguration configuration)
+    {
+        var services = new ServiceCollection();
+        services.AddLogging(b => b.AddSerilog());
+
+        services.AddVallaDorCore(opts)
+            .AddVallaDorApi(opts, configuration)
+            .AddVallaDorWebSocket(opts.WsBaseUrl, opts.HeartbeatIntervalSeconds)
+            .AddVallaDorPlatform()
+            .AddVallaDorOperations();
+
+        services.AddVallaDorGui(opts.UpdateBaseUrl);
+
+        // WebSocketHandler is not naturally auto-wirable — needs cross-service wiring
+        services.AddSingleton(sp =>
+            new WebSocketHandler(
+                sp.GetRequiredService<IConnectionManager>(),
+                sp.GetRequiredService<Core.Extensions.VolumeContext>(),
+                sp.GetRequiredService<AppSession>(),
+                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<WebSocketHandler>>(),
+                opts.WsReconnectMaxSeconds));
+        services.AddTransient(sp =>
+            new App(
+                sp.GetRequiredService<AppSession>(),
+                sp.GetRequiredService<IApiClient>(),
+                sp.GetRequiredService<WebSocketHandler>(),
+                sp.GetRequiredService<IDiskOperationService>(),
+                sp.GetRequiredService<IIdentityService>(),
+                sp.GetRequiredService<ISessionService>(),
+                sp.GetRequiredService<IBrowserLauncher>(),
+                sp.GetRequiredService<IFileManagerService>(),
+                sp.GetRequiredService<Microsoft.Extensions.Logging.ILogger<App>>()));
+
+        return services;
     }
 }

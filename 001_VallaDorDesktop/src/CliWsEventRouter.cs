@@ -42,12 +42,12 @@ internal sealed class CliWsEventRouter : WsEventRouterBase
     }
 
     /// <summary>
-    /// Both the user unlock event and the admin unlock event move the session back to AppLaunched.
+    /// Both the user unlock event and the admin unlock event move the session back to DeviceRegistered.
     /// The acknowledgement is sent without being awaited.
     /// </summary>
     protected override void OnDiskUnlocked(WsEventMessage evt)
     {
-        _session.TransitionTo(AppState.AppLaunched);
+        _session.TransitionTo(AppState.DeviceRegistered);
 
         if (evt.Event == "admin_disk_unlocked")
         {
@@ -76,7 +76,7 @@ internal sealed class CliWsEventRouter : WsEventRouterBase
     protected override void OnDeviceUnblocked(WsEventMessage evt)
     {
         Logger.LogInformation("Device unblocked by administrator");
-        _session.TransitionTo(AppState.AppLaunched);
+        _session.TransitionTo(AppState.DeviceRegistered);
     }
 
     // ── Async workers ─────────────────────────────────────────
@@ -84,7 +84,7 @@ internal sealed class CliWsEventRouter : WsEventRouterBase
     private async Task ExecuteEmergencyLockAsync(WsEventMessage evt)
     {
         await _volumeCtx.EmergencyLockAsync(_connection, evt).ConfigureAwait(false);
-        _session.TransitionTo(AppState.LockedDead);
+        _session.TransitionTo(AppState.Locked);
         AnsiConsole.MarkupLine("[red bold]EMERGENCY LOCK: All disks have been locked.[/]");
     }
 

@@ -28,7 +28,8 @@ var state = new StubState
 
 // A self-signed certificate for localhost; clients trust it through SSL_CERT_FILE.
 using var certKey = RSA.Create(2048);
-var certReq = new CertificateRequest("CN=localhost", certKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+// The port in the subject keeps several stand-ins' certificates apart in one trust bundle.
+var certReq = new CertificateRequest($"CN=VallaDor stub server {port}", certKey, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
 var san = new SubjectAlternativeNameBuilder();
 san.AddDnsName("localhost");
 san.AddIpAddress(IPAddress.Loopback);
@@ -407,6 +408,14 @@ app.MapPost("/admin/tokens/revoke", async (string token) =>
     }
     foreach (var s in sockets) await s.CloseAsync(4401, "Token revoked");
     return Results.Ok(new { revoked = token });
+});
+// Drops every WebSocket connection as a network failure would (not an auth close), to exercise reconnects.
+app.MapPost("/admin/connections/drop", async () =>
+{
+    List<StubSocket> sockets;
+    lock (state) sockets = state.Sockets.ToList();
+    foreach (var s in sockets) await s.CloseAsync((int)WebSocketCloseStatus.InternalServerError, "Dropped");
+    return Results.Ok(new { dropped = sockets.Count });
 });
 app.MapPost("/admin/events/{name}", async (string name, string? account) =>
 {

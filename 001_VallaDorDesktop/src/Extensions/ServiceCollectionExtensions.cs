@@ -126,7 +126,7 @@ public static class ServiceCollectionExtensions
             services.AddSingleton<IVolumeEncryptionService, Infrastructure.Platform.Windows.ManageBdeService>();
             services.AddSingleton<IVhdService, Infrastructure.Platform.Windows.VirtDiskVhdService>();
         }
-        else if (OperatingSystem.IsMacOS())
+        else if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
         {
             services.AddSingleton<ISecureStorage, Infrastructure.Platform.MacOS.KeychainSecureStorage>();
             // macOS registers a no-op volume encryption service under the same interface, so

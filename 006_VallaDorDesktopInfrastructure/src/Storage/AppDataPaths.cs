@@ -46,7 +46,7 @@ public static class AppDataPaths
     /// directories.
     /// </summary>
     public static string PlatformExtension =>
-        OperatingSystem.IsMacOS() ? ".sparsebundle" : ".vhdx";
+        OperatingSystem.IsMacOS() || OperatingSystem.IsLinux() ? ".sparsebundle" : ".vhdx";
 
     public static string GetSlot1Path(string diskId) =>
         Path.Combine(VaultsDir, diskId + PlatformExtension);

@@ -42,7 +42,7 @@ public static class WatchdogRunner
         {
             try
             {
-                if (OperatingSystem.IsMacOS())
+                if (OperatingSystem.IsMacOS() || OperatingSystem.IsLinux())
                 {
                     // The same token is still passed here; if cancellation ended the loop, these
                     // calls may be cancelled at once and only logged by the catch below.
