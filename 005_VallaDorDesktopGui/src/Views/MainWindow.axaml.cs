@@ -14,9 +14,9 @@ public partial class MainWindow : Window
     /// The disk list draws each disk with the card XamlClosure_2 builds; the card finds the
     /// window's view model through this window's name scope.
     /// </summary>
-    protected override void OnInitialized()
+    protected override void OnOpened(EventArgs e)
     {
-        base.OnInitialized();
+        base.OnOpened(e);
         var scope = new WindowScope(NameScope.GetNameScope(this));
         this.FindControl<ItemsControl>("DiskList")!.ItemTemplate =
             new Avalonia.Controls.Templates.FuncDataTemplate<DiskItemViewModel>((_, _) => (Control)XamlClosure_2.Build_2(scope));
