@@ -69,6 +69,8 @@ public sealed class StubEnvironment : IAsyncLifetime
 
     public async Task InitializeAsync()
     {
+        // As Program.Main does before anything else, so the update service can locate the app.
+        Velopack.VelopackApp.Build().Run();
         SetEnv("PATH", Path.Combine(Root, "stubs", "bin") + ":" + Environment.GetEnvironmentVariable("PATH"));
         SetEnv("XDG_OPEN_LOG", XdgOpenLog);
         Plain = await StartAsync();
