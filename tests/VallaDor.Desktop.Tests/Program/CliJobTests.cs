@@ -180,7 +180,7 @@ public sealed class CliJobTests(StubEnvironment env) : IDisposable
         _console.Choose(0);
         _console.Type(Password);
         await _console.WaitForAsync($"{_disk} mounted.");
-        Assert.Contains($"/Volumes/{_disk}", env.OpenedLinks());
+        Assert.True(await env.WasOpenedAsync($"/Volumes/{_disk}"));
         Assert.True(Directory.Exists($"/Volumes/{_disk}"));
 
         await _console.WaitForAsync("● Mounted");

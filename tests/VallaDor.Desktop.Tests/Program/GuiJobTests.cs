@@ -128,7 +128,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
         Assert.False(create.IsVisible);
         Assert.Equal("zero_knowledge", Card(_disk).CurrentEncryptionMode);
         Assert.True(Mounted(_disk));
-        Assert.Contains("/Volumes/" + _disk, env.OpenedLinks());
+        Assert.True(await env.WasOpenedAsync("/Volumes/" + _disk));
     }
 
     [Fact]

@@ -142,6 +142,13 @@ public sealed class StubEnvironment : IAsyncLifetime
 
     public string[] OpenedLinks() => File.Exists(XdgOpenLog) ? File.ReadAllLines(XdgOpenLog) : [];
 
+    /// <summary>Whether the program asked the desktop to open this, within a few seconds.</summary>
+    public async Task<bool> WasOpenedAsync(string target)
+    {
+        for (var i = 0; i < 100 && !OpenedLinks().Contains(target); i++) await Task.Delay(50);
+        return OpenedLinks().Contains(target);
+    }
+
     /// <summary>
     /// Waits for the program to open a new sign-in link, then approves it for the account (or denies
     /// it) as the browser would.
