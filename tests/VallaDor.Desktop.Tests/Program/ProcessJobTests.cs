@@ -17,6 +17,7 @@ public sealed class ProcessJobTests(StubEnvironment env) : IDisposable
     private const string Password = "Str0ng!Passw0rd#1";
     private readonly string _name = "P" + Guid.NewGuid().ToString("N")[..8];
     private readonly List<Process> _processes = [];
+    private readonly System.Text.StringBuilder _output = new();
 
     public void Dispose()
     {
@@ -30,7 +31,14 @@ public sealed class ProcessJobTests(StubEnvironment env) : IDisposable
         psi.Environment["VALLADOR_VallaDor__ApiBaseUrl"] = env.Plain.BaseUrl;
         psi.Environment["VALLADOR_VallaDor__WsBaseUrl"] = $"wss://localhost:{env.Plain.Port}";
         var process = Process.Start(psi)!;
-        process.BeginOutputReadLine();
+        // Read as it comes: a prompt's last line has no line break until the user answers.
+        _ = Task.Run(async () =>
+        {
+            var buffer = new char[4096];
+            int read;
+            while ((read = await process.StandardOutput.ReadAsync(buffer)) > 0)
+                lock (_output) _output.Append(buffer, 0, read);
+        });
         _processes.Add(process);
         return process;
     }
@@ -46,6 +54,11 @@ public sealed class ProcessJobTests(StubEnvironment env) : IDisposable
         }
         Assert.True(Directory.Exists("/Volumes/" + name));
         return (image, "/Volumes/" + name);
+    }
+
+    private bool Printed(string text)
+    {
+        lock (_output) return _output.ToString().Contains(text);
     }
 
     private static async Task Until(Func<bool> condition, int seconds = 20)
@@ -95,14 +108,16 @@ public sealed class ProcessJobTests(StubEnvironment env) : IDisposable
             await ops.LockDiskAsync((await ops.CreateDiskAsync(_name, Password)).DiskId!);
         }
 
-        // A terminal for the CLI: Disks, the disk, Unlock, then its password.
+        // A terminal for the CLI: Disks, the disk, Unlock, then its password, each at its prompt.
         var terminal = Start("script", "-qfec", $"exec '{StubEnvironment.ProgramPath}' --cli", "/dev/null");
-        await Task.Delay(6000);
-        foreach (var keys in new[] { "\r", "\r", "\r", Password + "\r" })
+        foreach (var (prompt, keys) in new[] { ("Exit", "\r"), ("Back", "\r"), ("Cancel", "\r"), ("Disk password", Password + "\r") })
         {
+            for (var i = 0; i < 1200 && !Printed(prompt); i++) await Task.Delay(50);
+            Assert.True(Printed(prompt), _output.ToString());
+            // The prompt reads keys only once it has drawn itself.
+            await Task.Delay(1000);
             await terminal.StandardInput.WriteAsync(keys);
             await terminal.StandardInput.FlushAsync();
-            await Task.Delay(1500);
         }
         await Until(() => Directory.Exists("/Volumes/" + _name));
         var pgrep = Process.Start(new ProcessStartInfo("pgrep", ["-n", "-f", StubEnvironment.ProgramPath + " --cli"]) { RedirectStandardOutput = true })!;
