@@ -80,9 +80,11 @@ public sealed class AppJobTests(StubEnvironment env)
     }
 
     [Fact]
-    public async Task Start_ShowsTheSignInWindow_ThenTheMainWindowWithTheDeviceRegistered()
+    public async Task StartWithASavedSession_OpensTheMainWindowDirectly()
     {
         StubEnvironment.NewKeychain();
+        await using (var previousRun = env.CreateProgram(env.Plain))
+            await env.SignInAsync(previousRun, Account);
         _program = env.CreateProgram(env.Plain);
         typeof(GuiApp).GetProperty("Services", BindingFlags.NonPublic | BindingFlags.Static)!.SetValue(null, _program);
         var ready = new TaskCompletionSource();
@@ -96,9 +98,9 @@ public sealed class AppJobTests(StubEnvironment env)
         _uiThread.Start();
         await ready.Task;
 
-        await SignInThroughTheWindowAsync();
         var vm = await MainAsync();
         Assert.Equal(AppState.DeviceRegistered, Session.State);
+        Assert.Empty(await Ui(() => _desktop.Windows.OfType<DeviceFlowWindow>().ToList()));
         Assert.False(await Ui(() => vm.IsUpdateReady));
     }
 
@@ -148,6 +150,7 @@ public sealed class AppJobTests(StubEnvironment env)
         await UntilAsync(() => window.IsVisible);
     }
 
+    /// <summary>The sign-in window then signs in again and opens the main window.</summary>
     [Fact]
     public async Task RevokedSession_ReturnsToSignInWithSessionExpired()
     {
