@@ -48,13 +48,7 @@ Console.WriteLine($"VallaDor stub server on {state.BaseUrl}");
 Console.WriteLine($"Certificate (use as SSL_CERT_FILE): {certPath}");
 Console.WriteLine($"Account password: {state.AccountPassword}; two-factor sign-in: {(state.TwoFactor ? "on, TOTP secret " + Totp.Base32(state.TotpSecret) : "off")}");
 
-IResult Error(int status, string code, string message) => Results.Json(new
-{
-    error = new { code, message },
-    requestId = Guid.NewGuid().ToString("N"),
-    code,
-    message,
-}, statusCode: status);
+IResult Error(int status, string code, string message) => StubState.Err(status, code, message);
 
 // Every /api/v1 call and sign-out needs a token this server issued.
 app.Use(async (ctx, next) =>
@@ -186,7 +180,7 @@ app.MapPost("/api/v1/disks/{id}/key", (HttpContext ctx, string id, JsonObject bo
 {
     lock (state)
     {
-        if (state.Guard(ctx, Acct(ctx), id, (string?)body["deviceId"], out var disk, out var device) is { } refused) return refused;
+        if (state.Guard(Acct(ctx), id, (string?)body["deviceId"], out var disk, out var device) is { } refused) return refused;
         if (disk.Mode == "zero_knowledge") return Error(400, "ZK_DISK", "This disk uses zero-knowledge encryption");
         var password = (string?)body["diskPassword"] ?? "";
         var key = StubState.Verify(password, disk.MasterHash) ? disk.DiskKey
@@ -201,7 +195,7 @@ app.MapPost("/api/v1/disks/{id}/backup-password", (HttpContext ctx, string id, J
 {
     lock (state)
     {
-        if (state.Guard(ctx, Acct(ctx), id, (string?)body["deviceId"], out var disk, out var device) is { } refused) return refused;
+        if (state.Guard(Acct(ctx), id, (string?)body["deviceId"], out var disk, out var device) is { } refused) return refused;
         if ((string?)body["accountPassword"] != state.AccountPassword) return Error(403, "INVALID_PASSWORD", "Invalid account password");
         if (!StubState.Verify((string?)body["masterPassword"] ?? "", disk.MasterHash)) return Error(403, "INVALID_PASSWORD", "Invalid master password");
         if ((string?)body["backupPassword"] is not { Length: > 0 } backup || backup != (string?)body["confirmBackupPassword"])
@@ -278,7 +272,7 @@ app.MapPost("/api/v1/disks/zk/{id}/key", (HttpContext ctx, string id, GetZkDiskK
 {
     lock (state)
     {
-        if (state.Guard(ctx, Acct(ctx), id, req.DeviceId, out var disk, out var device) is { } refused) return refused;
+        if (state.Guard(Acct(ctx), id, req.DeviceId, out var disk, out var device) is { } refused) return refused;
         if (disk.Mode != "zero_knowledge") return Error(400, "NOT_ZK_DISK", "This disk is not in zero-knowledge mode");
         disk.DeviceIds.Add(device.Id);
         if (req.AuthKeyHash == disk.AuthKeyHash)
@@ -552,7 +546,7 @@ sealed class StubState
     }
 
     /// <summary>Refuses a key request for an unknown disk or device, a locked device or an administrator-locked disk.</summary>
-    public IResult? Guard(HttpContext ctx, string account, string id, string? deviceId, out StubDisk disk, out StubDevice device)
+    public IResult? Guard(string account, string id, string? deviceId, out StubDisk disk, out StubDevice device)
     {
         disk = DiskOf(account, id)!;
         device = DeviceOf(account, deviceId)!;
@@ -574,7 +568,8 @@ sealed class StubState
         }
     }
 
-    private static IResult Err(int status, string code, string message) =>
+    /// <summary>The error envelope: the detail, a request id, and the code and message again at the top.</summary>
+    public static IResult Err(int status, string code, string message) =>
         Results.Json(new { error = new { code, message }, requestId = Guid.NewGuid().ToString("N"), code, message }, statusCode: status);
 
     /// <summary>The disk key encrypted to the device's RSA public key.</summary>

@@ -109,7 +109,7 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
             return new DiskOperationResult(false, Error: ex.Message);
         }
 
-        // Only the transition away from Unlocked when the last mount goes. Other mounts keep the
+        // Only the transition away from DiskMounted when the last mount goes. Other mounts keep the
         // state unchanged.
         if (_session.MountCount == 0)
             _session.TransitionTo(AppState.DeviceRegistered);

@@ -34,7 +34,7 @@ public sealed class SessionService : ISessionService
 
     /// <summary>
     /// Returns false only when no usable token exists. A true result means at least Authenticated;
-    /// Ready requires the device id as well.
+    /// DeviceRegistered requires the device id as well.
     /// </summary>
     public async Task<bool> TryRestoreAsync(CancellationToken ct = default)
     {
@@ -107,7 +107,7 @@ public sealed class SessionService : ISessionService
                 ct).ConfigureAwait(false);
 
             _session.DeviceId = response.Device.Id;
-            // The device id is persisted before the Ready transition, matching the order used by
+            // The device id is persisted before the DeviceRegistered transition, matching the order used by
             // SaveDeviceIdAsync.
             await _storage.WriteAsync(DeviceIdFile, Encoding.UTF8.GetBytes(response.Device.Id), ct).ConfigureAwait(false);
             _session.TransitionTo(AppState.DeviceRegistered);
