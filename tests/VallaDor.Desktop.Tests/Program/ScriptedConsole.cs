@@ -46,7 +46,11 @@ public sealed partial class ScriptedConsole : IAnsiConsole, IAnsiConsoleInput
         Task.Run(() => (ConsoleKeyInfo?)_keys.Take(ct), ct);
 
     /// <summary>Everything printed so far, without escape sequences.</summary>
-    public string Text => Escapes().Replace(_writer.ToString(), "");
+    public string Text
+    {
+        // The synchronized writer locks on itself, so reading under that lock never sees a half write.
+        get { lock (_out) return Escapes().Replace(_writer.ToString(), ""); }
+    }
 
     public void Type(string text)
     {
