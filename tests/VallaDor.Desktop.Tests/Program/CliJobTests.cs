@@ -282,8 +282,11 @@ public sealed class CliJobTests(StubEnvironment env) : IDisposable
         var seen = env.OpenedLinks().Length;
         var app = RunApp(program);
         await _console.WaitForAsync("Main Menu");
+        // Raised after the App's own handler has recorded the expiry.
+        var expired = new TaskCompletionSource();
+        program.GetRequiredService<WebSocketHandler>().AuthExpired += () => expired.TrySetResult();
         await env.AdminAsync(env.Plain, "/admin/tokens/revoke?token=" + token);
-        await Task.Delay(500);
+        await expired.Task.WaitAsync(TimeSpan.FromSeconds(10));
         _console.Choose(2);
         _console.Choose(0);
         await _console.WaitForAsync("Session expired. Please sign in again.");

@@ -55,6 +55,9 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
 
     private DiskItemViewModel Card(string name) => _vm.Disks.Single(d => d.DisplayName == name);
 
+    /// <summary>The reload a finished dialog starts; the cards are current once it has run.</summary>
+    private Task DisksReloadedAsync() => _vm.LoadDisksCommand.ExecutionTask!;
+
     private async Task<string> CreateAsync(string name)
     {
         var create = _vm.CreateDialog;
@@ -123,7 +126,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
         Assert.True(create.IsVisible);
         create.RecoveryKeyConfirmed = true;
         create.ConfirmRecoveryKeyCommand.Execute(null);
-        await Task.Delay(500);
+        await DisksReloadedAsync();
 
         Assert.False(create.IsVisible);
         Assert.Equal("zero_knowledge", Card(_disk).CurrentEncryptionMode);
@@ -138,7 +141,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
         await _services.DiskOps.CreateDiskAsync(_disk + "m", Password);
         await MainWindowAsync();
         await CreateAsync(_disk + "z");
-        await Task.Delay(500);
+        await DisksReloadedAsync();
 
         foreach (var name in new[] { _disk + "m", _disk + "z" })
         {
@@ -158,7 +161,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
         await StartAsync(env.Plain);
         await MainWindowAsync();
         var firstKey = await CreateAsync(_disk);
-        await Task.Delay(500);
+        await DisksReloadedAsync();
         await _vm.UnmountDiskRequested.ExecuteAsync(Card(_disk));
 
         var change = _vm.ChangePasswordDialog;
@@ -166,6 +169,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
         (change.CurrentPassword, change.NewPassword, change.ConfirmPassword) = (Password, NewPassword, NewPassword);
         await change.SubmitCommand.ExecuteAsync(null);
         Assert.False(change.IsVisible, change.ErrorMessage);
+        await DisksReloadedAsync();
 
         await PasswordDialogAsync(_vm.RotateRecoveryKeyRequested.Execute, _disk, NewPassword);
         var rotatedKey = _vm.NewRecoveryKey;
@@ -180,6 +184,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
         await _vm.RecoverDialog.SubmitCommand.ExecuteAsync(null);
         Assert.False(_vm.RecoverDialog.IsVisible, _vm.RecoverDialog.ErrorMessage);
         Assert.NotEqual(rotatedKey, _vm.NewRecoveryKey);
+        await DisksReloadedAsync();
 
         await PasswordDialogAsync(_vm.MountDiskRequested.Execute, _disk, Password);
         Assert.True(Mounted(_disk));
@@ -195,7 +200,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
 
         await PasswordDialogAsync(_vm.UpgradeEncryptionRequested.Execute, _disk, Password);
         Assert.True(_vm.ShowNewRecoveryKey);
-        await Task.Delay(500);
+        await DisksReloadedAsync();
         Assert.Equal("zero_knowledge", Card(_disk).CurrentEncryptionMode);
         Assert.True(Mounted(_disk));
     }
@@ -209,11 +214,11 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
         await StartAsync(server);
         await MainWindowAsync();
         await CreateAsync(_disk);
-        await Task.Delay(500);
+        await DisksReloadedAsync();
 
         var delete = _vm.DeleteDialog;
         _vm.DeleteDiskRequested.Execute(Card(_disk));
-        await Task.Delay(300);
+        await delete.OpenCommand.ExecutionTask!;
         delete.AccountPassword = "account-pass";
         await delete.SubmitCommand.ExecuteAsync(null);
         if (twoFactor)
@@ -227,7 +232,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
             delete.ConfirmationCode = await server.WaitForLineAsync(new Regex($"deleting '{_disk}': (\\d{{6}})"));
         }
         await delete.SubmitCommand.ExecuteAsync(null);
-        await Task.Delay(500);
+        await DisksReloadedAsync();
         Assert.DoesNotContain(_vm.Disks, d => d.DisplayName == _disk);
         Assert.False(Directory.Exists("/Volumes/" + _disk));
     }
@@ -259,7 +264,7 @@ public sealed class GuiJobTests(StubEnvironment env) : IAsyncLifetime
         await StartAsync(env.Plain);
         await MainWindowAsync();
         await CreateAsync(_disk);
-        await Task.Delay(500);
+        await DisksReloadedAsync();
         System.Diagnostics.Process.Start("hdiutil", ["detach", "/Volumes/" + _disk])!.WaitForExit();
         for (var i = 0; i < 100 && _services.Session.MountCount > 0; i++) await Task.Delay(50);
         Assert.Equal(0, _services.Session.MountCount);

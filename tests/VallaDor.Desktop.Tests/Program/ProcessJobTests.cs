@@ -119,7 +119,9 @@ public sealed class ProcessJobTests(StubEnvironment env) : IDisposable
             await terminal.StandardInput.WriteAsync(keys);
             await terminal.StandardInput.FlushAsync();
         }
-        await Until(() => Directory.Exists("/Volumes/" + _name));
+        // The CLI says so only once the mount is recorded in the session, which is what a signal unmounts.
+        await Until(() => Printed(_name + " mounted."));
+        Assert.True(Directory.Exists("/Volumes/" + _name));
         var pgrep = Process.Start(new ProcessStartInfo("pgrep", ["-n", "-f", StubEnvironment.ProgramPath + " --cli"]) { RedirectStandardOutput = true })!;
         var program = Process.GetProcessById(int.Parse(await pgrep.StandardOutput.ReadToEndAsync()));
 
