@@ -5,6 +5,7 @@ using Avalonia.Controls;
 using Avalonia.Controls.ApplicationLifetimes;
 using Avalonia.Headless;
 using Avalonia.Threading;
+using Avalonia.VisualTree;
 using Microsoft.Extensions.DependencyInjection;
 using VallaDor.Desktop.Core.Interfaces;
 using VallaDor.Desktop.Core.State;
@@ -135,6 +136,10 @@ public sealed class AppJobTests(StubEnvironment env)
         Assert.Contains(id, await Ui(() => vm.LockedDiskIds));
         Process.Start("hdiutil", ["detach", "/Volumes/" + Disk + "c"])!.WaitForExit();
         await UntilAsync(() => !vm.LockedDiskIds.Contains(id));
+
+        // The card's Mount button and its managed disk's Upgrade banner reach the window's commands.
+        await UntilAsync(() => _desktop.Windows.OfType<MainWindow>().First().GetVisualDescendants().OfType<Button>()
+            .Select(b => b.Command).ToList() is var bound && bound.Contains(vm.MountDiskRequested) && bound.Contains(vm.UpgradeEncryptionRequested));
     }
 
     [Fact]

@@ -5,6 +5,7 @@ using Microsoft.Extensions.Options;
 using VallaDor.Desktop.Core.Configuration;
 using VallaDor.Desktop.Core.Exceptions;
 using VallaDor.Desktop.Infrastructure.Api;
+using VallaDor.Desktop.Infrastructure.WebSocket;
 
 namespace VallaDor.Desktop.Tests;
 
@@ -112,5 +113,12 @@ public class ApiClientTests
         var (client, handler, _) = Client(Reply(HttpStatusCode.OK));
         await Assert.ThrowsAsync<ArgumentException>(() => client.GetDiskKeyAsync("../admin", "pw", "dev"));
         Assert.Empty(handler.Requests);
+    }
+
+    [Fact]
+    public void WebSocketMessage_WithANumericType_IsLoggedNotThrownToTheReceiveLoop()
+    {
+        var client = new VallaDorWebSocketClient("wss://localhost:1", NullLogger<VallaDorWebSocketClient>.Instance);
+        Assert.Null(Record.Exception(() => client.HandleMessage("""{"type":1}""")));
     }
 }

@@ -51,7 +51,7 @@ public class PasswordStrengthTests
     [InlineData("Tr0ub4dor&3x", 3)]
     [InlineData("Correct-Horse-Battery-9", 4)]
     [InlineData("PASSWORD123456", 0)]
-    [InlineData("aaaBcd1!xyz9", 2)]
+    [InlineData("aaaBcd1!xyz9", 1)]
     public void Score(string password, int expected) =>
         Assert.Equal(expected, PasswordStrength.Check(password).Score);
 

@@ -148,15 +148,19 @@ public sealed class DiskOperationServiceTests : IDisposable
     }
 
     [Fact]
-    public async Task LockAll_ClearsEveryMountEvenWhenOneDetachFails()
+    public async Task LockAll_KeepsADiskWhoseDetachFailed_SoItCanBeLockedLater()
     {
         _session.AddMount("x", "/nowhere", "/Volumes/x");
         _session.TransitionTo(AppState.DiskMounted);
         _vhd.FailDetach = true;
         await _ops.LockAllAsync();
+        Assert.True(_session.HasMountByDiskId("x"));
+        Assert.Equal(AppState.DiskMounted, _session.State);
+        await _store.Received().SaveAsync(Arg.Is<IReadOnlyDictionary<string, string>>(m => m["/nowhere"] == "/Volumes/x"), Arg.Any<CancellationToken>());
+
+        _vhd.FailDetach = false;
+        await _ops.LockAllAsync();
         Assert.Equal(0, _session.MountCount);
         Assert.Equal(AppState.DeviceRegistered, _session.State);
-        await _store.Received().DeleteAsync(Arg.Any<CancellationToken>());
-        Assert.False(await _ops.LockDiskBestEffortAsync("x"));
     }
 }

@@ -33,6 +33,6 @@ public sealed class VolumeContext
     public Task<bool> LockDiskAndClearAsync(string diskId, CancellationToken ct = default) =>
         _diskOps.LockDiskBestEffortAsync(diskId, ct);
 
-    /// <summary>Locks every mounted disk and clears the mount records.</summary>
+    /// <summary>Locks every mounted disk and clears the records of those it locked.</summary>
     public Task LockAllAndClearAsync(CancellationToken ct = default) => _diskOps.LockAllAsync(ct);
 }

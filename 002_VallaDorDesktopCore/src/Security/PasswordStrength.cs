@@ -142,9 +142,9 @@ public static partial class PasswordStrength
     private static partial Regex RepeatedRegex();
 
     /// <summary>
-    /// The ^ anchor means only a run at the very start counts: "123abc" matches, "x123" does not.
+    /// A run anywhere counts: "123abc" and "x123" both match.
     /// </summary>
-    [GeneratedRegex(@"^(012|123|234|345|456|567|678|789|abc|bcd)", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"(012|123|234|345|456|567|678|789|abc|bcd)", RegexOptions.IgnoreCase)]
     private static partial Regex SequentialRegex();
 
     private static readonly HashSet<string> CommonPasswords =

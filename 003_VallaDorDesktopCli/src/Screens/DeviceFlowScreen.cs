@@ -86,8 +86,9 @@ public sealed class DeviceFlowScreen
                 while (!ct.IsCancellationRequested)
                 {
                     // The wait comes before every poll, including the first, so no poll is sent
-                    // sooner than the interval.
-                    await Task.Delay(TimeSpan.FromSeconds(pollInterval), ct);
+                    // sooner than the interval. A cancelled wait ends polling as "Cancelled".
+                    try { await Task.Delay(TimeSpan.FromSeconds(pollInterval), ct); }
+                    catch (OperationCanceledException) { break; }
 
                     Core.Models.DeviceTokenResponse response;
 

@@ -76,10 +76,10 @@ public sealed class DiskListScreen
                 return;
             }
 
-            // Labels carry a status suffix, so the name is cut back out before looking the disk
-            // up.
+            // Labels carry a status suffix and the escaped name, so the name is cut back out and
+            // compared escaped.
             var diskName = ParseDiskName(selected);
-            var disk = disks.First(d => d.Name == diskName);
+            var disk = disks.First(d => Markup.Escape(d.Name) == diskName);
 
             try
             {
@@ -281,26 +281,27 @@ public sealed class DiskListScreen
     }
 
     /// <summary>
-    /// Mounted takes precedence over locked. The two spaces before "[" are the marker ParseDiskName
-    /// splits on.
+    /// Mounted takes precedence over locked. The name is escaped, as the label is markup. The two
+    /// spaces before "[" are the marker ParseDiskName splits on.
     /// </summary>
     private static string FormatChoice(DiskInfo disk, IReadOnlyDictionary<string, MountEntry> mounts)
     {
+        var name = Markup.Escape(disk.Name);
         if (mounts.ContainsKey(disk.Id))
         {
-            return $"{disk.Name}  [green]● Mounted[/]";
+            return $"{name}  [green]● Mounted[/]";
         }
 
-        return disk.IsLocked ? $"{disk.Name}  [red]● Locked[/]" : $"{disk.Name}  [grey]○ Not mounted[/]";
+        return disk.IsLocked ? $"{name}  [red]● Locked[/]" : $"{name}  [grey]○ Not mounted[/]";
     }
 
     /// <summary>
-    /// Cuts the label at the first two-space bracket, e.g. "Work  [green]● Mounted[/]" → "Work". A
-    /// label without the marker is returned whole.
+    /// Cuts the label at the last two-space bracket, e.g. "Work  [green]● Mounted[/]" → "Work", so
+    /// a name holding one keeps it. A label without the marker is returned whole.
     /// </summary>
     private static string ParseDiskName(string choice)
     {
-        var markupStart = choice.IndexOf("  [", StringComparison.Ordinal);
+        var markupStart = choice.LastIndexOf("  [", StringComparison.Ordinal);
         return markupStart >= 0 ? choice[..markupStart] : choice;
     }
 }

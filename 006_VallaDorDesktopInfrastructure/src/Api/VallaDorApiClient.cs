@@ -64,7 +64,7 @@ public sealed class VallaDorApiClient : IApiClient
         var body = JsonSerializer.Serialize(new { clientId = ClientId }, JsonDefaults.CamelCase);
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/auth/device/code");
         request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-        var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
+        using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
         // This call goes straight to HttpClient, outside the retry loop. A non-success status
         // throws HttpRequestException here, not VallaDorApiException.
         response.EnsureSuccessStatusCode();
@@ -84,7 +84,7 @@ public sealed class VallaDorApiClient : IApiClient
             JsonDefaults.CamelCase);
         using var request = new HttpRequestMessage(HttpMethod.Post, "/api/auth/device/token");
         request.Content = new StringContent(body, Encoding.UTF8, "application/json");
-        var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
+        using var response = await _http.SendAsync(request, ct).ConfigureAwait(false);
         // The status code is deliberately not checked. Error bodies from the token endpoint are
         // parsed as well, so the poller can read their error fields.
         var json = await response.Content.ReadAsStringAsync(ct).ConfigureAwait(false);
@@ -164,7 +164,7 @@ public sealed class VallaDorApiClient : IApiClient
     public async Task RenameDiskAsync(string diskId, string newName, CancellationToken ct = default)
     {
         ValidatePathSegment(diskId, nameof(diskId));
-        await PatchAsync($"/api/v1/disks/{diskId}", new { name = newName }, ct).ConfigureAwait(false);
+        using var _ = await PatchAsync($"/api/v1/disks/{diskId}", new { name = newName }, ct).ConfigureAwait(false);
     }
 
     public async Task<DeleteDiskResponse> DeleteDiskAsync(string diskId, string accountPassword, string? totpCode = null, string? emailConfirmToken = null, CancellationToken ct = default)
@@ -178,7 +178,7 @@ public sealed class VallaDorApiClient : IApiClient
     public async Task ChangeMasterPasswordAsync(ChangeMasterPasswordRequest request, CancellationToken ct = default)
     {
         ValidatePathSegment(request.DiskId, nameof(request.DiskId));
-        await PutAsync($"/api/v1/disks/{request.DiskId}/master-password", new
+        using var _ = await PutAsync($"/api/v1/disks/{request.DiskId}/master-password", new
         {
             accountPassword = request.AccountPassword,
             currentMasterPassword = request.CurrentMasterPassword,
@@ -192,7 +192,7 @@ public sealed class VallaDorApiClient : IApiClient
     public async Task ChangeZkPasswordAsync(string diskId, ChangeZkPasswordRequest request, CancellationToken ct = default)
     {
         ValidatePathSegment(diskId, nameof(diskId));
-        await PostAsync($"/api/v1/disks/zk/{diskId}/change-password", request, ct).ConfigureAwait(false);
+        using var _ = await PostAsync($"/api/v1/disks/zk/{diskId}/change-password", request, ct).ConfigureAwait(false);
     }
 
     public async Task<ZkRecoveryBlobsResponse> GetZkRecoveryBlobsAsync(string diskId, CancellationToken ct = default)
@@ -205,26 +205,26 @@ public sealed class VallaDorApiClient : IApiClient
     public async Task RecoverZkDiskAsync(string diskId, RecoverZkDiskRequest request, CancellationToken ct = default)
     {
         ValidatePathSegment(diskId, nameof(diskId));
-        await PostAsync($"/api/v1/disks/zk/{diskId}/recovery", request, ct).ConfigureAwait(false);
+        using var _ = await PostAsync($"/api/v1/disks/zk/{diskId}/recovery", request, ct).ConfigureAwait(false);
     }
 
     public async Task RotateZkRecoveryKeyAsync(string diskId, RotateZkRecoveryKeyRequest request, CancellationToken ct = default)
     {
         ValidatePathSegment(diskId, nameof(diskId));
-        await PostAsync($"/api/v1/disks/zk/{diskId}/rotate-recovery-key", request, ct).ConfigureAwait(false);
+        using var _ = await PostAsync($"/api/v1/disks/zk/{diskId}/rotate-recovery-key", request, ct).ConfigureAwait(false);
     }
 
     public async Task MigrateToZkAsync(string diskId, MigrateToZkRequest request, CancellationToken ct = default)
     {
         ValidatePathSegment(diskId, nameof(diskId));
-        await PostAsync($"/api/v1/disks/zk/{diskId}/migrate", request, ct).ConfigureAwait(false);
+        using var _ = await PostAsync($"/api/v1/disks/zk/{diskId}/migrate", request, ct).ConfigureAwait(false);
     }
 
     public async Task SealOrgRecoveryAsync(string diskId, string authKeyHash, string orgRecoveryEncryptedDek, CancellationToken ct = default)
     {
         ValidatePathSegment(diskId, nameof(diskId));
         var body = new { authKeyHash, orgRecoveryEncryptedDek };
-        await PostAsync($"/api/v1/disks/zk/{diskId}/seal-org-recovery", body, ct).ConfigureAwait(false);
+        using var _ = await PostAsync($"/api/v1/disks/zk/{diskId}/seal-org-recovery", body, ct).ConfigureAwait(false);
     }
 
     public async Task<OrgRecoveryKeyResponse?> GetOrgRecoveryKeyAsync(CancellationToken ct = default)
@@ -249,7 +249,7 @@ public sealed class VallaDorApiClient : IApiClient
         try
         {
             // This sends an empty JSON object "{}" as the body.
-            await PostAsync("/api/auth/sign-out", new { }, ct).ConfigureAwait(false);
+            using var _ = await PostAsync("/api/auth/sign-out", new { }, ct).ConfigureAwait(false);
         }
         catch (Exception ex)
         {

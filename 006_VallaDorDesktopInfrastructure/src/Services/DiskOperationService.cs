@@ -139,13 +139,12 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
             }
         }
 
-        // Clears every entry, including disks whose lock failed above, and deletes the store. A
-        // failed disk may therefore stay attached but no longer tracked.
-        _session.ClearAllMounts();
-        if (_session.State == AppState.DiskMounted)
+        // Locked disks have left the session; a disk whose lock failed keeps its entry and its
+        // store record, so it can still be locked. The store is deleted once nothing is mounted.
+        if (_session.MountCount == 0 && _session.State == AppState.DiskMounted)
             _session.TransitionTo(AppState.DeviceRegistered);
 
-        await _activeMountsStore.DeleteAsync(ct).ConfigureAwait(false);
+        await SyncMountStateAsync(ct).ConfigureAwait(false);
     }
 
     public async Task<bool> LockDiskBestEffortAsync(string diskId, CancellationToken ct = default)
@@ -793,10 +792,13 @@ public sealed class DiskOperationService : IDiskOperationService, IDisposable
             return (true, assignedLetter, null);
         }
 
-        // Non-split case with no letter: the VHD is not detached or deleted here, unlike the other
-        // failure paths.
+        // Non-split case with no letter: the VHD is detached and deleted, as on the other failure
+        // paths.
         if (vhdResult.VolumeLetter == null)
+        {
+            await DetachAndDeleteAsync(vhdPath, ct).ConfigureAwait(false);
             return (false, null, "Failed to create disk: " + vhdResult.ErrorMessage);
+        }
 
         var standardResult = await _volumeEncryption.EnableAsync(vhdResult.VolumeLetter, encryptionKey, ct).ConfigureAwait(false);
         if (!standardResult.Success)

@@ -275,9 +275,10 @@ public sealed class VallaDorWebSocketClient : IWebSocketClient, IAsyncDisposable
 
             _logger.LogDebug("Unhandled WS message: {Json}", json);
         }
-        catch (JsonException ex)
+        catch (Exception ex)
         {
-            _logger.LogWarning(ex, "Failed to parse WS message");
+            // A malformed message or a failing handler is logged, so the receive loop goes on.
+            _logger.LogWarning(ex, "Failed to handle WS message");
         }
     }
 

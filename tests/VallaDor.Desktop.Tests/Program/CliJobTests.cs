@@ -102,7 +102,7 @@ public sealed class CliJobTests(StubEnvironment env) : IDisposable
         var program = Program();
         await env.SignInAsync(program, _account);
         var ops = program.GetRequiredService<IDiskOperationService>();
-        await CreateMountedAsync(program, _disk + "a");
+        await CreateMountedAsync(program, _disk + "a [1]");
         await ops.LockDiskAsync(await CreateMountedAsync(program, _disk + "b"));
         var locked = await CreateMountedAsync(program, _disk + "c");
         await ops.LockDiskAsync(locked);
@@ -112,9 +112,14 @@ public sealed class CliJobTests(StubEnvironment env) : IDisposable
         await _console.WaitForAsync("Main Menu");
         _console.Choose(0);
         var screen = await _console.WaitForAsync("← Back");
-        Assert.Contains($"{_disk}a  ● Mounted", screen);
+        Assert.Contains($"{_disk}a [1]  ● Mounted", screen);
         Assert.Contains($"{_disk}b  ○ Not mounted", screen);
         Assert.Contains($"{_disk}c  ● Locked", screen);
+        _console.Choose(0);
+        await _console.WaitForAsync($"{_disk}a [1]");
+        await _console.WaitForAsync("Unmount");
+        _console.Choose(2);
+        await _console.WaitForAsync("← Back");
         _console.Choose(3);
         await ExitAsync(app);
     }
@@ -125,6 +130,8 @@ public sealed class CliJobTests(StubEnvironment env) : IDisposable
         StubEnvironment.NewKeychain();
         var program = Program();
         await env.SignInAsync(program, _account);
+        // A mounted disk of the same name keeps its volume; the new one mounts beside it.
+        await CreateMountedAsync(program, _disk);
         var app = RunApp(program);
 
         foreach (var (password, refusal) in new[] { ("short1!", "Must be at least 8 characters."), ("abcdefghij", "Password too weak") })
@@ -150,10 +157,10 @@ public sealed class CliJobTests(StubEnvironment env) : IDisposable
         _console.Type(Password);
         _console.Type(Password);
         await _console.WaitForAsync($"Disk '{_disk}' created and encrypted.");
-        Assert.True(Directory.Exists($"/Volumes/{_disk}"));
+        Assert.True(Directory.Exists($"/Volumes/{_disk}") && Directory.Exists($"/Volumes/{_disk} 1"));
 
         await ExitAsync(app);
-        Assert.False(Directory.Exists($"/Volumes/{_disk}"));
+        Assert.False(Directory.Exists($"/Volumes/{_disk}") || Directory.Exists($"/Volumes/{_disk} 1"));
         Assert.Equal(0, program.GetRequiredService<AppSession>().MountCount);
     }
 

@@ -95,6 +95,22 @@ public sealed class ProcessJobTests(StubEnvironment env) : IDisposable
         await Until(() => !store.ExistsAsync().Result);
     }
 
+    /// <summary>The detach that the orphan cleanup and every lock run, by image path.</summary>
+    [Fact]
+    public async Task Detach_TakesTheImagesOwnMount_NotOneWhosePathStartsWithIt()
+    {
+        var dir = Directory.CreateTempSubdirectory().FullName;
+        var hdiutil = new HdiutilDiskService(NullLogger<HdiutilDiskService>.Instance);
+        // The longer path's volume is listed first.
+        Assert.True((await hdiutil.CreateAsync(Path.Combine(dir, "disk2"), volumeLabel: _name + "a")).Success);
+        Assert.True((await hdiutil.CreateAsync(Path.Combine(dir, "disk"), volumeLabel: _name + "b")).Success);
+
+        Assert.True((await hdiutil.DetachAsync(Path.Combine(dir, "disk"))).Success);
+        Assert.True(Directory.Exists($"/Volumes/{_name}a"));
+        Assert.False(Directory.Exists($"/Volumes/{_name}b"));
+        await hdiutil.DetachAsync(Path.Combine(dir, "disk2"));
+    }
+
     [Theory]
     [InlineData("SIGTERM")]
     [InlineData("Ctrl+C")]

@@ -61,8 +61,10 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
         // hdiutil create -size auto-mounts the new sparsebundle.
         // Detach before rename to avoid "Directory not empty" — the volume
         // directory at /Volumes/<volName> conflicts with the .sparsebundle path.
-        var autoMountPath = $"/Volumes/{volName}";
-        if (Directory.Exists(autoMountPath))
+        // The mount is looked up by the new image, so another volume of the same name is kept.
+        var (_, infoOutput) = await ProcessRunner.RunAsync("hdiutil", ["info"], _logger, ct).ConfigureAwait(false);
+        var autoMountPath = FindMountPointForImage(infoOutput, bundlePath);
+        if (autoMountPath is not null)
         {
             _logger.LogDebug("Auto-mounted volume detected after create, detaching before rename");
             // The exit code is ignored here. If the detach fails, the Directory.Move below may
@@ -239,12 +241,14 @@ public sealed partial class HdiutilDiskService(ILogger<HdiutilDiskService> _logg
     private static string? FindMountPointForImage(string hdiutilInfoOutput, string imagePath)
     {
         // Each image block in hdiutil info is separated by a separator line.
-        // Find the block that contains the image path.
-        var idx = hdiutilInfoOutput.IndexOf(imagePath, StringComparison.Ordinal);
-        if (idx < 0)
+        // Find the block whose line ends with the image path, so a path that only starts with it
+        // does not match.
+        var lineMatch = Regex.Match(hdiutilInfoOutput, Regex.Escape(imagePath) + @"\s*$", RegexOptions.Multiline);
+        if (!lineMatch.Success)
         {
             return null;
         }
+        var idx = lineMatch.Index;
 
         // Take the remainder of the block after the image path line
         var nextSeparator = hdiutilInfoOutput.IndexOf("================================================", idx, StringComparison.Ordinal);
