@@ -55,7 +55,7 @@ public partial class DeviceFlowViewModel : ObservableObject, IDisposable
                 // fallback.
                 _browser.TryOpen(device.VerificationUriComplete ?? device.VerificationUri);
 
-                var pollResult = await PollForTokenAsync(device.DeviceCode, device.Interval, ct);
+                var pollResult = await PollForTokenAsync(device.DeviceCode, device.Interval, device.ExpiresIn, ct);
                 if (pollResult is PollResult.Success s)
                 {
                     await OnAuthenticated(s.Token);
@@ -91,10 +91,11 @@ public partial class DeviceFlowViewModel : ObservableObject, IDisposable
             _browser.TryOpen(VerificationUri);
     }
 
-    private async Task<PollResult> PollForTokenAsync(string deviceCode, int intervalSeconds, CancellationToken ct)
+    private async Task<PollResult> PollForTokenAsync(string deviceCode, int intervalSeconds, int expiresInSeconds, CancellationToken ct)
     {
         var interval = TimeSpan.FromSeconds(intervalSeconds);
-        while (!ct.IsCancellationRequested)
+        var expiresAt = DateTime.UtcNow.AddSeconds(expiresInSeconds);
+        while (!ct.IsCancellationRequested && DateTime.UtcNow < expiresAt)
         {
             // The wait comes before each poll, including the first, so the server's interval is
             // respected from the start.
@@ -124,8 +125,8 @@ public partial class DeviceFlowViewModel : ObservableObject, IDisposable
             }
         }
 
-        // The loop only exits on cancellation, so this throws to the caller's cancellation
-        // handler.
+        // The loop exits on cancellation, which throws to the caller's cancellation handler, or
+        // once the code has expired.
         ct.ThrowIfCancellationRequested();
         return new PollResult.Expired();
     }
