@@ -77,10 +77,9 @@ public static class WatchdogRunner
                     if (parts.Length == 2 &&
                         !string.IsNullOrEmpty(parts[1]))
                     {
-                        // Doubling single quotes, typographic ones included, keeps the path
-                        // inside the single-quoted PowerShell string.
-                        var imagePath = string.Concat(parts[1].Select(c =>
-                            c is '\'' or '\u2018' or '\u2019' or '\u201A' or '\u201B' ? $"{c}{c}" : c.ToString()));
+                        // Doubling single quotes keeps the path inside the single-quoted
+                        // PowerShell string.
+                        var imagePath = ProcessRunner.EscapePowerShellLiteral(parts[1]);
                         var (code, output) = await ProcessRunner.RunAsync("powershell",
                             ["-NoProfile", "-NonInteractive", "-Command",
                              $"Dismount-DiskImage -ImagePath '{imagePath}' -ErrorAction Stop"],

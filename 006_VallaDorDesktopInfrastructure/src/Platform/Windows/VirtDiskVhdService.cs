@@ -572,10 +572,8 @@ public sealed class VirtDiskVhdService : IVhdService, IDisposable
         var safe = string.Concat(label.Where(c => !InvalidNtfsLabelChars.Contains(c)));
         if (safe.Length > MaxNtfsLabelLength)
             safe = safe[..MaxNtfsLabelLength];
-        // Escape for a single-quoted PowerShell string literal, where the typographic single quotes
-        // also end the literal, so each is doubled too.
-        return string.Concat(safe.Select(c =>
-            c is '\'' or '\u2018' or '\u2019' or '\u201A' or '\u201B' ? $"{c}{c}" : c.ToString()));
+        // Escape for a single-quoted PowerShell string literal.
+        return ProcessRunner.EscapePowerShellLiteral(safe);
     }
 
     private static string FormatError(string operation, int errorCode)
