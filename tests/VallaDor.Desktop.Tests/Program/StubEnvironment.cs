@@ -37,7 +37,8 @@ public sealed class StubServer(Process process, int port)
 
 /// <summary>
 /// Starts the stub servers the program's jobs run against (plain, two-factor, and one whose sign-in
-/// codes expire in two seconds), trusts their certificates, and puts stubs/bin first on PATH.
+/// codes expire in five seconds, time enough to approve one before a poll finds it expired),
+/// trusts their certificates, and puts stubs/bin first on PATH.
 /// </summary>
 public sealed class StubEnvironment : IAsyncLifetime
 {
@@ -75,7 +76,7 @@ public sealed class StubEnvironment : IAsyncLifetime
         SetEnv("XDG_OPEN_LOG", XdgOpenLog);
         Plain = await StartAsync();
         TwoFactor = await StartAsync("--TwoFactor", "true");
-        ShortCodes = await StartAsync("--CodeLifetimeSeconds", "2");
+        ShortCodes = await StartAsync("--CodeLifetimeSeconds", "5");
         var secret = await TwoFactor.WaitForLineAsync(new Regex("TOTP secret ([A-Z2-7]+)"));
         TotpSecret = Base32Decode(secret);
 
